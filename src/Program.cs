@@ -1,8 +1,7 @@
 using macroon;
-using RoonApiLib.RoonApiBrowse;
-using RoonApiLib.RoonApiImage;
-using RoonApiLib.RoonApiSettings;
-using RoonApiLib.RoonApiTransport;
+using static RoonApiLib.RoonApiBrowse;
+using static RoonApiLib.RoonApiImage;
+using static RoonApiLib.RoonApiTransport;
 
 public class Program
 {

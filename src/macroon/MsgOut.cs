@@ -1,5 +1,5 @@
-using RoonApiLib.RoonApiBrowse;
-using RoonApiLib.RoonApiTransport;
+using static RoonApiLib.RoonApiBrowse;
+using static RoonApiLib.RoonApiTransport;
 
 namespace macroon
 {

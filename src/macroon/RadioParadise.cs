@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using RoonApiLib.RoonApiTransport;
+using static RoonApiLib.RoonApiTransport;
 
 namespace macroon
 {

@@ -88,11 +88,12 @@ namespace macroon {
 		private Dictionary<string, RoonApiTransport.SleepTimer> sleepTimers = new Dictionary<string, RoonApiTransport.SleepTimer>();
 		private DateTime timePaired = DateTime.UtcNow;
 
+		private static readonly string radioParadiseApi = Environment.GetEnvironmentVariable("RADIO_PARADISE_API") ?? "https://api.radioparadise.com";
 		private readonly RadioParadise[] radioParadise = {
-			new RadioParadise("main", "[RP Main Mix]", "https://api.radioparadise.com/api/now_playing?chan=0", "radioparadise.mainmix."),
-			new RadioParadise("mellow", "[RP Mellow Mix]", "https://api.radioparadise.com/api/now_playing?chan=1", "radioparadise.mellowmix."),
-			new RadioParadise("rock", "[RP Rock Mix]", "https://api.radioparadise.com/api/now_playing?chan=2", "radioparadise.rockmix."),
-			new RadioParadise("world", "[RP World/Etc Mix]", "https://api.radioparadise.com/api/now_playing?chan=3", "radioparadise.worldmix.")
+			new RadioParadise("main", "[RP Main Mix]", radioParadiseApi + "/api/now_playing?chan=0", "radioparadise.mainmix."),
+			new RadioParadise("mellow", "[RP Mellow Mix]", radioParadiseApi + "/api/now_playing?chan=1", "radioparadise.mellowmix."),
+			new RadioParadise("rock", "[RP Rock Mix]", radioParadiseApi + "/api/now_playing?chan=2", "radioparadise.rockmix."),
+			new RadioParadise("world", "[RP World/Etc Mix]", radioParadiseApi + "/api/now_playing?chan=3", "radioparadise.worldmix.")
 		};
 
 		private class wsClient : WebSocketBehavior {

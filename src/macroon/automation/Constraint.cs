@@ -11,9 +11,10 @@ namespace macroon.automation
         public ConstraintOutputOnline? OutputOnline { get; set; }
         public ConstraintTimeSpan? TimeSpan { get; set; }
         public ConstraintWeekDay? WeekDay { get; set; }
+        public ConstraintZoneState? ZoneState { get; set; }
 
         /// <summary>
-        /// Only one of the three constraint kinds is expected; if several are set, the first
+        /// Only one of the four constraint kinds is expected; if several are set, the first
         /// non-null in this order wins.
         /// </summary>
         [JsonIgnore]
@@ -21,12 +22,14 @@ namespace macroon.automation
             OutputOnline != null ? OutputOnline.Title :
             TimeSpan != null ? TimeSpan.Title : 
             WeekDay != null ? WeekDay.Title : 
+            ZoneState != null ? ZoneState.Title :
             string.Empty;
         [JsonIgnore]
         public string Description =>
             OutputOnline != null ? OutputOnline.Description :
             TimeSpan != null ? TimeSpan.Description :
             WeekDay != null ? WeekDay.Description :
+            ZoneState != null ? ZoneState.Description :
             string.Empty;
 
         public Task<bool> IsMet(Automation automation, CancellationToken cancellationToken, ILogger logger)
@@ -37,6 +40,8 @@ namespace macroon.automation
                 return TimeSpan.IsMet(automation, cancellationToken, logger);
             if (WeekDay != null)
                 return WeekDay.IsMet(automation, cancellationToken, logger);
+            if (ZoneState != null)
+                return ZoneState.IsMet(automation, cancellationToken, logger);
             // A constraint with no kind set is never met.
             return Task.FromResult(false);
         }

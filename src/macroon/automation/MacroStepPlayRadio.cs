@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using RoonApiLib.RoonApiBrowse;
+using static RoonApiLib.RoonApiBrowse;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using RoonApiLib.RoonApiTransport;
+using static RoonApiLib.RoonApiTransport;
 using System.Threading.Tasks;
 
 namespace macroon.automation

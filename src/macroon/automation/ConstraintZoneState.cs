@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using static RoonApiLib.RoonApiTransport;
+using ConstraintState = RoonApiLib.RoonApiTransport.EState;
 
 namespace macroon.automation
 {
@@ -9,7 +10,7 @@ namespace macroon.automation
     /// Requires an output to be in a given playback state; with no output or state set it always
     /// holds.
     /// </summary>
-    public class Constraint : IConstraint
+    public class ConstraintZoneState : IConstraint
     {
         public string OutputId { get; set; }
         public ConstraintState? State { get; set; }
