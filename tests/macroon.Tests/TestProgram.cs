@@ -18,7 +18,9 @@ namespace macroon.Tests
     /// </summary>
     public sealed class TestProgram : IAsyncDisposable
     {
-        public const int AppPort = 8090;
+        // Another loopback address and app port let several test runs share this machine.
+        public static readonly string Address = Environment.GetEnvironmentVariable("TEST_LOOPBACK") ?? "127.0.0.1";
+        public static readonly int AppPort = int.Parse(Environment.GetEnvironmentVariable("TEST_APP_PORT") ?? "8090");
         public static readonly LogCollector Log = new LogCollector();
 
         public string Dir { get; }
@@ -39,22 +41,24 @@ namespace macroon.Tests
         }
 
         /// <summary>
-        /// Starts the cores (null: one stand-in on 127.0.0.1 with the Radio Paradise stand-in), writes data/config.json and
+        /// Starts the cores (null: one stand-in on Address with the Radio Paradise stand-in), writes data/config.json and
         /// data/automation.json when given, runs the loop and, with connect, waits until the
         /// extension is paired and its app server is open.
         /// </summary>
-        public static async Task<TestProgram> Start(string config = null, string automation = null, bool connect = true, string soodAddress = "127.0.0.1", CoreStandInOptions[] cores = null)
+        public static async Task<TestProgram> Start(string config = null, string automation = null, bool connect = true, string soodAddress = null, CoreStandInOptions[] cores = null)
         {
             var p = new TestProgram();
-            if (config != null)
-                File.WriteAllText(Path.Combine(p.Dir, "data", "config.json"), config);
+            var json = JObject.Parse(config ?? "{}");
+            if (json["app_port"] == null)
+                json["app_port"] = AppPort;
+            File.WriteAllText(Path.Combine(p.Dir, "data", "config.json"), json.ToString());
             if (automation != null)
                 File.WriteAllText(Path.Combine(p.Dir, "data", "automation.json"), automation);
             Directory.SetCurrentDirectory(p.Dir);
-            Environment.SetEnvironmentVariable("ROON_SOOD_ADDRESS", soodAddress);
-            Environment.SetEnvironmentVariable("RADIO_PARADISE_API", "http://127.0.0.1:8191");
+            Environment.SetEnvironmentVariable("ROON_SOOD_ADDRESS", soodAddress ?? Address);
+            Environment.SetEnvironmentVariable("RADIO_PARADISE_API", $"http://{Address}:8191");
             if (cores == null)
-                cores = new[] { new CoreStandInOptions { RadioParadisePort = 8191 } };
+                cores = new[] { new CoreStandInOptions { Address = Address, RadioParadisePort = 8191 } };
             foreach (var options in cores)
                 p.Cores.Add(await CoreStandIn.StartAsync(options));
 
@@ -127,8 +131,9 @@ namespace macroon.Tests
         private readonly ClientWebSocket ws = new ClientWebSocket();
         private readonly List<JObject> received = new List<JObject>();
 
-        public static async Task<AppClient> Connect(int port = TestProgram.AppPort)
+        public static async Task<AppClient> Connect(int port = 0)
         {
+            port = port == 0 ? TestProgram.AppPort : port;
             var c = new AppClient();
             await c.ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None);
             _ = c.receive();
