@@ -14,7 +14,7 @@ namespace macroon.automation
     {
         public string OutputId { get; set; }
         public ConstraintState? State { get; set; }
-        public string Title => State != null ? $"State&nbsp;of&nbsp;Zone" : "";
+        public string Title => State != null ? "State\u00A0of\u00A0Zone" : "";
         public string Description => State != null ? $"{RoonExtensionProvider.Inst.Automation.DisplayNameByOutputId(OutputId ?? "")} is {State}" : "";
 
         public async Task<bool> IsMet(Automation automation, CancellationToken cancellationToken, ILogger logger)
