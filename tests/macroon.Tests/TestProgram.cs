@@ -135,7 +135,8 @@ namespace macroon.Tests
         {
             port = port == 0 ? TestProgram.AppPort : port;
             var c = new AppClient();
-            await c.ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None);
+            using var cts = new CancellationTokenSource(5000);
+            await c.ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), cts.Token);
             _ = c.receive();
             return c;
         }
