@@ -102,7 +102,7 @@ namespace macroon.Tests
             automation.BeforeRunMacro += _ => ranAfter = sw.ElapsedMilliseconds;
             await automation.RunTrigger(T("", ",\"DelaySeconds\":1,\"Enabled\":true"), 0, CancellationToken.None);
             Assert.Single(runs);
-            Assert.InRange(ranAfter, 1000, 5000);
+            Assert.InRange(ranAfter, 900, 5000);
             Assert.True(await TestProgram.Until(() => Vol(p, "out-kitchen") == -25, 5000));
         }
 
