@@ -730,7 +730,7 @@ namespace macroon {
 				if (counter > 0) {
 					if (zone.Outputs != null) {
 						foreach (Output output in zone.Outputs) {
-							apiTransport.ChangeVolume(output_id, RoonApiTransport.EVolumeMode.relative, -1).IgnoreResult();
+							apiTransport.ChangeVolume(output.OutputId, RoonApiTransport.EVolumeMode.relative, -1).IgnoreResult();
 						}
 					}
 				}
@@ -749,7 +749,7 @@ namespace macroon {
 				if (zone.Outputs != null) {
 					logger.LogInformation(">>> sleep: standby...");
 					foreach (Output output in zone.Outputs) {
-						await apiTransport.Standby(new RoonApiTransport.RoonStandby { OutputId = output_id });
+						await apiTransport.Standby(new RoonApiTransport.RoonStandby { OutputId = output.OutputId });
 					}
 				}
 			}

@@ -110,6 +110,9 @@ namespace macroon.Tests
             await using var p = await TestProgram.Start();
             await using var app = await AppClient.Connect();
             Assert.NotNull(await app.Next("welcome"));
+            // Standby reaches every output of the timer's zone.
+            await TestProgram.Ext.Automation.Transport().GroupOutputs(new[] { "out-kitchen", "out-bedroom" });
+            Assert.True(await TestProgram.Until(() => (string)p.CoreZone("out-bedroom")["zone_id"] == "z-out-kitchen"), "group");
             foreach (var zone in new[] { "z-out-living", "z-out-kitchen" })
                 await app.Send(new { command = "play", zone_id = zone });
             Assert.True(await TestProgram.Until(() => State(p, "out-living") == "playing" && State(p, "out-kitchen") == "playing"), "play");
@@ -118,17 +121,17 @@ namespace macroon.Tests
             var later = due + 3600000;
             await app.Send(new { command = "set_timer", output_id = "out-living", sleep_timer = new { time = due, standby = false, fadeout = false } });
             await app.Send(new { command = "set_timer", output_id = "out-kitchen", sleep_timer = new { time = due, standby = true, fadeout = false } });
-            await app.Send(new { command = "set_timer", output_id = "out-bedroom", sleep_timer = new { time = later, standby = false, fadeout = true } });
-            foreach (var (output, time, standby, fadeout) in new[] { ("out-living", due, false, false), ("out-kitchen", due, true, false), ("out-bedroom", later, false, true) })
+            await app.Send(new { command = "set_timer", output_id = "out-office", sleep_timer = new { time = later, standby = false, fadeout = true } });
+            foreach (var (output, time, standby, fadeout) in new[] { ("out-living", due, false, false), ("out-kitchen", due, true, false), ("out-office", later, false, true) })
             {
                 var msg = await app.Next("zones_changed", m => AppOutput(m, output)?["sleep_timer"]?["time"]?.Value<long>() == time);
                 var timer = AppOutput(msg!, output)["sleep_timer"]!;
                 Assert.Equal((standby, fadeout), ((bool)timer["standby"]!, (bool)timer["fadeout"]!));
             }
 
-            Assert.True(await TestProgram.Until(() => State(p, "out-living") == "paused" && (string)Out(p, "out-kitchen")["state"] == "standby", 6000), "sleep timer");
+            Assert.True(await TestProgram.Until(() => State(p, "out-living") == "paused" && (string)Out(p, "out-kitchen")["state"] == "standby" && (string)Out(p, "out-bedroom")["state"] == "standby", 6000), "sleep timer");
             Assert.Equal("paused", (string)Out(p, "out-living")["state"]);
-            Assert.Equal("stopped", State(p, "out-bedroom"));
+            Assert.Equal("stopped", State(p, "out-office"));
 
             // restart: the loop ends this extension and starts a new one that pairs again.
             var old = TestProgram.Ext;
