@@ -107,9 +107,6 @@ public class Program
                 logger.LogInformation("runExtension: recreating extension...");
                 extProvider.ReCreate();
                 await extProvider.Run(cancellationToken);
-                // Pause before recreating so a run that ends immediately does not spin;
-                // cancellation also ends this wait.
-                await Task.Delay(2000, cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -121,6 +118,9 @@ public class Program
                 File.WriteAllText($"macroon_exception_{DateTime.UtcNow:yyyyMMdd_HHmmss}.txt", error);
                 logger.LogError(ex, "unhandled exception :(");
             }
+            // Pause before recreating so a run that ends or throws immediately does not spin;
+            // cancellation also ends this wait.
+            await Task.Delay(2000, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
 
         logger.LogInformation("runExtension... done");

@@ -118,7 +118,7 @@ namespace macroon
             if (np.image != null)
                 zone.NowPlaying.ImageKey = ImageKeyPrefix + np.cover;
 
-            return false;
+            return true;
         }
 
         public (string? imageKey, byte[]? image) GetImage(MsgIn msgIn)

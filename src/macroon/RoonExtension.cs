@@ -380,8 +380,10 @@ namespace macroon {
 							if(zone != null) {
 								MsgOut msgOut = new MsgOut(); msgOut.command = "zones_changed"; msgOut.zones = new RoonApiTransport.Zone[] { zone };
 								this.applyAdditionalData(msgOut);
-								foreach (wsClient c in wsclients) {
-									c.Send(msgOut);
+								lock (wsclients) {
+									foreach (wsClient c in wsclients) {
+										c.Send(msgOut);
+									}
 								}
 							}
 						}
@@ -645,8 +647,10 @@ namespace macroon {
 			if (send) {
 				MsgOut msgOut = new MsgOut { command = "zones_changed", zones = apiTransport.Zones.Select(z => z.Value).ToArray(), zones_removed = zones.ZonesRemoved };
 				this.applyAdditionalData(msgOut);
-				foreach (wsClient c in wsclients) {
-					c.Send(msgOut);
+				lock (wsclients) {
+					foreach (wsClient c in wsclients) {
+						c.Send(msgOut);
+					}
 				}
 			}
 			await startServer();
@@ -660,8 +664,10 @@ namespace macroon {
 				max_queue_items = RoonExtension.max_queue_items
 			};
 			this.applyAdditionalData(msgOut);
-			foreach (wsClient c in wsclients) {
-				c.Send(msgOut);
+			lock (wsclients) {
+				foreach (wsClient c in wsclients) {
+					c.Send(msgOut);
+				}
 			}
 			return Task.CompletedTask;
 		}
@@ -764,8 +770,10 @@ namespace macroon {
 						var zones = apiTransport.Zones.Select(z => z.Value).Where(z => rp.IsPlaying(z));
 						MsgOut msgOut = new MsgOut(); msgOut.command = "zones_changed"; msgOut.zones = zones.ToArray();
 						this.applyAdditionalData(msgOut);
-						foreach (wsClient c in wsclients) {
-							c.Send(msgOut);
+						lock (wsclients) {
+							foreach (wsClient c in wsclients) {
+								c.Send(msgOut);
+							}
 						}
 					}
 				});

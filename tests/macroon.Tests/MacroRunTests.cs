@@ -103,7 +103,7 @@ namespace macroon.Tests
                 ("m-play", new[] { S("Play", L) }),
                 ("m-group", new[] { S("GroupOutputs", L + ",OutputIdOther:'out-kitchen'"), S("GroupOutputs", B + ",OutputIdOther:'out-kitchen'") }),
                 ("m-clamp", new[] { S("VolumeRelative", L + ",Value:50,Max:60"), S("VolumeRelative", K + ",Value:-20,Min:-45"),
-                    S("VolumeRelative", B + ",Value:-50,DurationSeconds:1") })));
+                    S("VolumeRelative", K + ",Value:0.2,DurationSeconds:1"), S("VolumeRelative", B + ",Value:-50,DurationSeconds:1") })));
 
             // The stand-in allows play whenever its zone has a current track, so the program's copy
             // of the zone is told otherwise: Play then starts the queue from its first item.
@@ -118,7 +118,8 @@ namespace macroon.Tests
             Assert.Equal("z-out-living", (string)p.CoreZone("out-kitchen")["zone_id"]);
             Assert.Single(p.CoreZone("out-bedroom")["outputs"]!);
 
-            // Clamped to Max, to Min, and (the ramp's target) to the output's range 0..100.
+            // Clamped to Max, to Min, and (the ramp's target) to the output's range 0..100; a ramp of
+            // less than half a step is one command, snapped to the step.
             var run = Run("m-clamp");
             var bedroom = new SortedSet<double>();
             while (!run.IsCompleted)

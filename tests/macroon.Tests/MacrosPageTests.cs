@@ -64,6 +64,10 @@ namespace macroon.Tests
             Set(1, "input[type=number]", "5");
             var tagRow = StepRows(cut).FindIndex(r => r.QuerySelector("input[size='20']") != null);
             Set(tagRow, "input[size='20']", "Chill");
+            // A transfer's source set to its destination moves the destination to another output.
+            var transferRow = StepRows(cut).FindIndex(r => r.QuerySelector("label")!.TextContent.Contains("Transfer"));
+            var transferTo = StepRows(cut)[transferRow].QuerySelector("select[name=sel_output_other] option[selected]")!.GetAttribute("value")!;
+            Set(transferRow, "select[name=sel_output]", transferTo);
 
             var ext = TestProgram.Ext;
             Button(cut, "Save").Click();
@@ -87,6 +91,8 @@ namespace macroon.Tests
             Assert.Equal(-12.5f, macro.Steps[18].Volume!.Value);
             Assert.Equal(5f, macro.Steps[1].VolumeRelative!.Value);
             Assert.Equal("Chill", macro.Steps[tagRow].PlayTag!.Tag);
+            Assert.Equal(transferTo, macro.Steps[transferRow].TransferZone!.OutputIdFrom);
+            Assert.NotEqual(transferTo, macro.Steps[transferRow].TransferZone!.OutputIdTo);
             var saved = Saved(p);
             Assert.Equal(19, saved["Macros"]![0]!["Steps"]!.Count());
             Assert.Contains(saved["Lookups"]!, l => (string)l["MacroId"] == macro.Id && (string)l["DisplayName"] == "Evening");

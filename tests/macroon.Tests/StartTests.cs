@@ -63,6 +63,16 @@ namespace macroon.Tests
             Assert.False(TestProgram.Ext.IsConnected);
         }
 
+        [Fact]
+        public async Task RunThatThrowsIsRetriedAfterAPause()
+        {
+            TestProgram.Log.Clear();
+            await using var p = await TestProgram.Start(connect: false, soodAddress: "no-such-address", cores: new CoreStandInOptions[0]);
+            await Task.Delay(3000);
+            Assert.InRange(TestProgram.Log.Count("recreating extension"), 1, 2);
+            Assert.True(TestProgram.Log.Contains("unhandled exception"));
+        }
+
         [Theory]
         [InlineData("{\"selected_core_id\":\"core-b\"}")]
         [InlineData("{\"core_name\":\"Core B\"}")]

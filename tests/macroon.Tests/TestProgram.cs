@@ -115,6 +115,7 @@ namespace macroon.Tests
         private readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
 
         public bool Contains(string text) => lines.Any(l => l.Contains(text));
+        public int Count(string text) => lines.Count(l => l.Contains(text));
         public void Clear() => lines.Clear();
         public ILogger CreateLogger(string categoryName) => this;
         public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;

@@ -3,6 +3,7 @@ using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using roon_extension_macroon.Pages;
+using RoonCoreStandIn;
 
 namespace macroon.Tests
 {
@@ -142,6 +143,24 @@ namespace macroon.Tests
             Click(cut, "Delete");
             Assert.Equal("10.213.99.1", Assert.Single(automation.Triggers).IPDetection.IP);
             Assert.Single(SavedTriggers(p));
+        }
+
+        [Fact]
+        public async Task AutoPlayAndOutputConstraintWithNoOutputsKnownLeaveTheOutputUnset()
+        {
+            // A Core with no outputs.
+            var data = Path.Combine(Path.GetTempPath(), "macroon-test-no-outputs.json");
+            File.WriteAllText(data, """{"outputs":[],"start":[],"tracks":[],"albums":[],"playlists":[],"stations":[]}""");
+            await using var p = await TestProgram.Start(automation: Automation, connect: false,
+                cores: new[] { new CoreStandInOptions { Address = TestProgram.Address, DataFile = data } });
+            Assert.True(await TestProgram.Until(() => TestProgram.Ext?.IsConnected == true, 20000), "not connected");
+            await using var ctx = new BunitContext();
+            var cut = Render(ctx, p);
+            Click(cut, "Add Trigger");
+            cut.Find("select[name=sel_type]").Change("TriggerAutoPlay");
+            AddConstraint(cut, "sel_constraint_output_online");
+            Assert.DoesNotContain(cut.FindAll("select"), s => s.GetAttribute("name")!.StartsWith("sel_output"));
+            Assert.Equal(2, cut.FindAll("td").Count(td => td.TextContent.Contains("Output =")));
         }
     }
 }

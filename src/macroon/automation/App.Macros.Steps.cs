@@ -83,9 +83,9 @@ namespace macroon.automation
                 // one call.
                 if (DurationSeconds != null && DurationSeconds.Value > 0 && output.Volume.Step > 0)
                 {
-                    // One command per volume step, rounded. Example: 20 to 30 with step 1 gives 10
-                    // commands; over 10 s that is 1000 ms apart.
-                    int steps = (int)(0.5 + (Math.Abs(valueStop - valueStart) / output.Volume.Step));
+                    // One command per volume step, rounded, and at least one. Example: 20 to 30 with
+                    // step 1 gives 10 commands; over 10 s that is 1000 ms apart.
+                    int steps = Math.Max(1, (int)(0.5 + (Math.Abs(valueStop - valueStart) / output.Volume.Step)));
                     int delay = 1000 * DurationSeconds.Value / steps;
                     // Commands are kept at least 500 ms apart. Example: a 40-step change over 5 s
                     // would be 125 ms each, so it becomes 10 commands 500 ms apart.

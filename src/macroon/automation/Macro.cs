@@ -76,10 +76,10 @@ namespace macroon.automation
             finally
             {
                 // Always reset, even after an exception or cancel, so the macro can be started
-                // again.
-                IsRunning = false;
+                // again; the flag comes last, so a new run's token source is not the one cleared.
                 ctsRunning?.Dispose();
                 ctsRunning = null;
+                IsRunning = false;
             }
         }
     }

@@ -57,12 +57,12 @@ namespace macroon.automation
                 Hierarchy = "playlists",
                 ItemKey = item.ItemKey,
             }, context.CancellationToken);
-            if (result == null)
+            if (result == null || result.Items == null || result.Items.Length == 0)
             {
                 return false;
             }
             // Goes into the first entry of the playlist level, which is expected to hold the
-            // action list. An empty item list would throw here.
+            // action list.
             result = await context.Automation.Browse().BrowseAndLoad(new BrowseOptions()
             {
                 Hierarchy = "playlists",

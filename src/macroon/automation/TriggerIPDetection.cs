@@ -133,7 +133,7 @@ namespace macroon.automation
 
             var triggerOffline = TriggerOffline != null && TriggerOffline.Value;
 
-            var pingSender = new Ping();
+            using var pingSender = new Ping();
             PingOptions options = new PingOptions()
             {
                 DontFragment = true

@@ -369,7 +369,14 @@ namespace roon_extension_macroon.Pages
                 builder.OpenElement(72, "td");
                 builder.AddAttribute(73, "style", "vertical-align: baseline;");
                 builder.AddContent(74, " Output From ");
-                renderSelect(builder, 75, "sel_output", editOutputIds!, transfer.OutputIdFrom, outputName, value => transfer.OutputIdFrom = value);
+                renderSelect(builder, 75, "sel_output", editOutputIds!, transfer.OutputIdFrom, outputName, value =>
+                {
+                    transfer.OutputIdFrom = value;
+                    // A source equal to the destination moves the destination to the first other
+                    // output.
+                    if (transfer.OutputIdTo == value)
+                        transfer.OutputIdTo = editOutputIds!.First(id => id != value);
+                });
                 builder.AddContent(76, " Output To ");
                 // The destination list leaves out the current source, so a transfer cannot target
                 // its own output.

@@ -271,7 +271,7 @@ namespace roon_extension_macroon.Pages
             {
                 editTrigger.AutoPlay = new TriggerAutoPlay
                 {
-                    OutputId = this.editOutputIds?.First()
+                    OutputId = this.editOutputIds?.FirstOrDefault()
                 };
             }
             else if (type == typeof(TriggerIPDetection).Name)
@@ -317,9 +317,9 @@ namespace roon_extension_macroon.Pages
             }
             else if (editNextConstraint == "sel_constraint_output_online" && editOutputIds != null)
             {
-                // New output constraints default to the first known output, and First() throws if
-                // that list is empty.
-                listOfConstraints.Add(new Constraint { OutputOnline = new ConstraintOutputOnline { OutputId = editOutputIds.First() } });
+                // New output constraints default to the first known output, or none while that list
+                // is empty.
+                listOfConstraints.Add(new Constraint { OutputOnline = new ConstraintOutputOnline { OutputId = editOutputIds.FirstOrDefault() } });
             }
 
             editTrigger.Constraints = listOfConstraints.ToArray();
