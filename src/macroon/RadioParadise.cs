@@ -166,15 +166,15 @@ namespace macroon
             if (!check)
                 return false;
 
-            // check2 catches its own exceptions, so the flag is always reset.
+            // requestNowPlaying catches its own exceptions, so the flag is always reset.
             requesting = true;
-            await check2();
+            await requestNowPlaying();
             requesting = false;
 
             return true;
         }
 
-        private async Task check2()
+        private async Task requestNowPlaying()
         {
             var now = DateTime.UtcNow;
             // Set before the request so the 3 second gap counts from the attempt, not the reply.
@@ -184,9 +184,9 @@ namespace macroon
             {
                 using (var httpClient = new HttpClient())
                 {
-                    var req = await httpClient.GetAsync(Url);
-                    req.EnsureSuccessStatusCode();
-                    var result = await req.Content.ReadAsStringAsync();
+                    var response = await httpClient.GetAsync(Url);
+                    response.EnsureSuccessStatusCode();
+                    var result = await response.Content.ReadAsStringAsync();
 
                     Logger?.LogInformation("result = " + result);
 
@@ -203,9 +203,9 @@ namespace macroon
                     // leaves the player's art.
                     try
                     {
-                        var req2 = await httpClient.GetAsync(np.cover);
-                        req2.EnsureSuccessStatusCode();
-                        var image = await req2.Content.ReadAsByteArrayAsync();
+                        var imageResponse = await httpClient.GetAsync(np.cover);
+                        imageResponse.EnsureSuccessStatusCode();
+                        var image = await imageResponse.Content.ReadAsByteArrayAsync();
                         Logger?.LogInformation($"image.Length = { image.Length }");
 
                         np.image = image;

@@ -336,9 +336,9 @@ namespace macroon.automation
             }
             if (!done)
             {
-                var list2 = Triggers.ToList();
-                list2.Add(trigger);
-                Triggers = list2.ToArray();
+                var triggers = Triggers.ToList();
+                triggers.Add(trigger);
+                Triggers = triggers.ToArray();
                 Save();
             }
 
@@ -395,22 +395,22 @@ namespace macroon.automation
             // restarted only when a trigger was removed.
             if (Lookups != null)
             {
-                var list2 = Lookups.ToList();
-                list2.RemoveAll(l => l.MacroId != null && l.MacroId == macro.Id);
-                Lookups = list2.ToArray();
+                var lookups = Lookups.ToList();
+                lookups.RemoveAll(l => l.MacroId != null && l.MacroId == macro.Id);
+                Lookups = lookups.ToArray();
             }
 
-            var num = 0;
+            var removedTriggers = 0;
             if (Triggers != null)
             {
-                var list3 = Triggers.ToList();
-                num = list3.RemoveAll(t => t.MacroId != null && t.MacroId == macro.Id);
-                Triggers = list3.ToArray();
+                var triggers = Triggers.ToList();
+                removedTriggers = triggers.RemoveAll(t => t.MacroId != null && t.MacroId == macro.Id);
+                Triggers = triggers.ToArray();
             }
 
             Save();
 
-            if (num > 0)
+            if (removedTriggers > 0)
                 Task.Run(restartTriggerTasks);
         }
 

@@ -646,43 +646,43 @@ namespace roon_extension_macroon.Pages
 
             // Each browse starts from the top of its hierarchy because of PopAll. The titles
             // collected here are what radio steps store as their source.
-            var result = await RoonExtensionProvider.Inst.Automation.Browse().BrowseAndLoad(new RoonApiLib.RoonApiBrowse.BrowseOptions
+            var radioResult = await RoonExtensionProvider.Inst.Automation.Browse().BrowseAndLoad(new RoonApiLib.RoonApiBrowse.BrowseOptions
             {
                 Hierarchy = "internet_radio",
                 PopAll = true
             });
-            if (result?.Items != null && result.Items.Length > 0)
+            if (radioResult?.Items != null && radioResult.Items.Length > 0)
             {
-                radios = result.Items.Select(i => i.Title).ToList();
+                radios = radioResult.Items.Select(i => i.Title).ToList();
             }
 
-            var result2 = await RoonExtensionProvider.Inst.Automation.Browse().BrowseAndLoad(new RoonApiLib.RoonApiBrowse.BrowseOptions
+            var playlistResult = await RoonExtensionProvider.Inst.Automation.Browse().BrowseAndLoad(new RoonApiLib.RoonApiBrowse.BrowseOptions
             {
                 Hierarchy = "playlists",
                 PopAll = true
             });
-            if (result2?.Items != null && result2.Items.Length > 0)
+            if (playlistResult?.Items != null && playlistResult.Items.Length > 0)
             {
-                playlists = result2.Items.Select(i => i.Title).ToList();
+                playlists = playlistResult.Items.Select(i => i.Title).ToList();
 
                 // Actions are found by opening the first playlist and then its first item. That
                 // item's entries are the action titles offered for every playlist step.
-                var result3 = await RoonExtensionProvider.Inst.Automation.Browse().BrowseAndLoad(new RoonApiLib.RoonApiBrowse.BrowseOptions
+                var playlistItemResult = await RoonExtensionProvider.Inst.Automation.Browse().BrowseAndLoad(new RoonApiLib.RoonApiBrowse.BrowseOptions
                 {
                     Hierarchy = "playlists",
-                    ItemKey = result2.Items[0].ItemKey
+                    ItemKey = playlistResult.Items[0].ItemKey
                 });
-                if (result3?.Items != null && result3.Items.Length > 0)
+                if (playlistItemResult?.Items != null && playlistItemResult.Items.Length > 0)
                 {
-                    var result4 = await RoonExtensionProvider.Inst.Automation.Browse().BrowseAndLoad(new RoonApiLib.RoonApiBrowse.BrowseOptions
+                    var actionResult = await RoonExtensionProvider.Inst.Automation.Browse().BrowseAndLoad(new RoonApiLib.RoonApiBrowse.BrowseOptions
                     {
                         Hierarchy = "playlists",
-                        ItemKey = result3.Items[0].ItemKey
+                        ItemKey = playlistItemResult.Items[0].ItemKey
                     });
 
-                    if (result4?.Items != null && result4.Items.Length > 0)
+                    if (actionResult?.Items != null && actionResult.Items.Length > 0)
                     {
-                        playlistActions = result4.Items.Select(i => i.Title).ToList();
+                        playlistActions = actionResult.Items.Select(i => i.Title).ToList();
                         // "Start Radio" is removed from the offered playlist actions.
                         playlistActions.Remove("Start Radio");
                     }

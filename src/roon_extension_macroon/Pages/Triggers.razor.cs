@@ -111,9 +111,9 @@ namespace roon_extension_macroon.Pages
                 return;
             }
 
-            var outputIds = automation.Transport().Outputs;
+            var outputs = automation.Transport().Outputs;
 
-            editOutputIds = outputIds.Select(o => o.OutputId).ToList();
+            editOutputIds = outputs.Select(o => o.OutputId).ToList();
 
             // Edits a JSON round-trip copy, so the listed trigger is untouched until Save and
             // Cancel needs no undo; the copy keeps the Id, which Save uses to tell update from
