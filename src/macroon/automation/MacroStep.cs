@@ -103,8 +103,7 @@ namespace macroon.automation
             bool success = false;
             if (Volume != null)
             {
-                var result = await Volume.Run(context, logger);
-                success = result;
+                success = await Volume.Run(context, logger);
                 // LastStep lets the next step look at what ran before it. For example,
                 // MacroStepGroupOutputs skips regrouping after a successful group with the same
                 // target.
@@ -112,110 +111,92 @@ namespace macroon.automation
             }
             if (VolumeRelative != null)
             {
-                var result = await VolumeRelative.Run(context, logger);
-                success = result;
+                success = await VolumeRelative.Run(context, logger);
                 context.LastStep = VolumeRelative;
             }
             if (Wait != null)
             {
-                var result = await Wait.Run(context, logger);
-                success = result;
+                success = await Wait.Run(context, logger);
                 context.LastStep = Wait;
             }
             if (Play != null)
             {
-                var result = await Play.Run(context, logger);
-                success = result;
+                success = await Play.Run(context, logger);
                 context.LastStep = Play;
             }
             if (PlayRadio != null)
             {
-                var result = await PlayRadio.Run(context, logger);
-                success = result;
+                success = await PlayRadio.Run(context, logger);
                 context.LastStep = PlayRadio;
             }
             if (PlayQueue != null)
             {
-                var result = await PlayQueue.Run(context, logger);
-                success = result;
+                success = await PlayQueue.Run(context, logger);
                 context.LastStep = PlayQueue;
             }
             if (PlayPlaylist != null)
             {
-                var result = await PlayPlaylist.Run(context, logger);
-                success = result;
+                success = await PlayPlaylist.Run(context, logger);
                 context.LastStep = PlayPlaylist;
             }
             if (PlayTag != null)
             {
-                var result = await PlayTag.Run(context, logger);
-                success = result;
+                success = await PlayTag.Run(context, logger);
                 context.LastStep = PlayTag;
             }
             if (Macro != null)
             {
-                var result = await Macro.Run(context, logger);
-                success = result;
+                success = await Macro.Run(context, logger);
                 context.LastStep = Macro;
             }
             if (Pause != null)
             {
-                var result = await Pause.Run(context, logger);
-                success = result;
+                success = await Pause.Run(context, logger);
                 context.LastStep = Pause;
             }
             if (PlayPause != null)
             {
-                var result = await PlayPause.Run(context, logger);
-                success = result;
+                success = await PlayPause.Run(context, logger);
                 context.LastStep = PlayPause;
             }
             if (Next != null)
             {
-                var result = await Next.Run(context, logger);
-                success = result;
+                success = await Next.Run(context, logger);
                 context.LastStep = Next;
             }
             if (Previous != null)
             {
-                var result = await Previous.Run(context, logger);
-                success = result;
+                success = await Previous.Run(context, logger);
                 context.LastStep = Previous;
             }
             if (Stop != null)
             {
-                var result = await Stop.Run(context, logger);
-                success = result;
+                success = await Stop.Run(context, logger);
                 context.LastStep = Stop;
             }
             if (Standby != null)
             {
-                var result = await Standby.Run(context, logger);
-                success = result;
+                success = await Standby.Run(context, logger);
                 context.LastStep = Standby;
             }
             if (GroupOutputs != null)
             {
-                var result = await GroupOutputs.Run(context, logger);
-                success = result;
+                success = await GroupOutputs.Run(context, logger);
                 context.LastStep = GroupOutputs;
             }
             if (UngroupOutputs != null)
             {
-                var result = await UngroupOutputs.Run(context, logger);
-                success = result;
+                success = await UngroupOutputs.Run(context, logger);
                 context.LastStep = UngroupOutputs;
             }
             if (TransferZone != null)
             {
-                var result = await TransferZone.Run(context, logger);
-                success = result;
+                success = await TransferZone.Run(context, logger);
                 context.LastStep = TransferZone;
             }
             if (RoonRadio != null)
             {
-                var result = await RoonRadio.Run(context, logger);
-                success = result;
+                success = await RoonRadio.Run(context, logger);
                 context.LastStep = RoonRadio;
             }
             // Written after every step runs, so the next step sees this entry's outcome together

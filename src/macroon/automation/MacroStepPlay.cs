@@ -21,7 +21,7 @@ namespace macroon.automation
             get
             {
                 var displayName = RoonExtensionProvider.Inst.Automation.DisplayNameByOutputId(OutputId ?? "");
-                return "Output = " + (displayName ?? "") + "";
+                return "Output = " + (displayName ?? "");
             }
         }
 

@@ -356,7 +356,7 @@ namespace roon_extension_macroon.Pages
                 builder.OpenElement(67, "input");
                 builder.AddAttribute(68, "type", "checkbox");
                 builder.AddAttribute(69, "style", "margin-left: 0.5em; margin-right: 1em;");
-                builder.AddAttribute(70, "checked", (object?)BindConverter.FormatValue(group.IfPlaying));
+                builder.AddAttribute(70, "checked", BindConverter.FormatValue(group.IfPlaying));
                 builder.AddAttribute(71, "onchange", EventCallback.Factory.CreateBinder(this, (bool? value) => group.IfPlaying = value, group.IfPlaying));
                 builder.SetUpdatesAttributeName("checked");
                 builder.CloseElement();
